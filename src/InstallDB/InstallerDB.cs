@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration.Install;
+using System.Data.Common;
 using System.Data.SqlClient;
 using System.Xml;
 using System.IO;
@@ -59,7 +60,8 @@ namespace InstallDB
                 XmlDocument xmlDoc = new XmlDocument();
                 // Throws if the resource name does not match the embedded file. The resource name
                 // follows the project's default namespace plus the file name.
-                xmlDoc.Load(srcSampleData);
+                using (srcSampleData)
+                    xmlDoc.Load(srcSampleData);
 
                 string MDF_SQLFILE = "";
                 string LDF_SQLFILE = "";
@@ -355,7 +357,7 @@ namespace InstallDB
             string DBNAME = Context.Parameters[contextDb].ToString();  //数据库名
 
             //生成sql连接字符串
-            string result = "server=" + server + ";uid=" + strUser + ";pwd=" + strPass + ";database=" + DBNAME;
+            string result = GetSetupConnectionString(server, strUser, strPass, DBNAME);
 
             return result;
         }
@@ -371,7 +373,7 @@ namespace InstallDB
             string strPass = Context.Parameters[contextPwd].ToString();      //密码
 
             //生成sql连接字符串
-            string result = "server=" + server + ";uid=" + strUser + ";pwd=" + strPass + ";database=master";
+            string result = GetSetupConnectionString(server, strUser, strPass, "master");
 
             return result;
         }
@@ -385,7 +387,13 @@ namespace InstallDB
         /// <returns></returns>
         public string GetSetupConnectionString(string server, string strUser, string strPass, string DBNAME)
         {
-            string result = "server=" + server + ";uid=" + strUser + ";pwd=" + strPass + ";database=" + DBNAME;
+            // The builder quotes a value holding ; or =, so it stays one value.
+            DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
+            builder["server"] = server;
+            builder["uid"] = strUser;
+            builder["pwd"] = strPass;
+            builder["database"] = DBNAME;
+            string result = builder.ConnectionString;
             return result;
 
         }

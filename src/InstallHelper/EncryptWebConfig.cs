@@ -20,13 +20,15 @@ namespace InstallHelper
             // This must be the same path that WriteABatchToEncryptBat writes to.
             string encryptWebConfigBatPath = Path.Combine(targetdir, "encrypt.bat");
 
-            Process p = new Process();
-            p.StartInfo = new ProcessStartInfo(encryptWebConfigBatPath);
-            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;//隐藏窗体
-            p.Start();
-            // Waits for the batch so encryption finishes before the file is deleted. The exit code
-            // is not checked, so an aspnet_regiis failure goes unreported.
-            p.WaitForExit();
+            using (Process p = new Process())
+            {
+                p.StartInfo = new ProcessStartInfo(encryptWebConfigBatPath);
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;//隐藏窗体
+                p.Start();
+                // Waits for the batch so encryption finishes before the file is deleted. The exit code
+                // is not checked, so an aspnet_regiis failure goes unreported.
+                p.WaitForExit();
+            }
 
             if (File.Exists(encryptWebConfigBatPath)) File.Delete(encryptWebConfigBatPath);
         }

@@ -46,8 +46,8 @@ namespace InstallHelper
             // This only builds the shortcut in memory. Nothing is written until Save is called.
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(path);
             shortcut.TargetPath = self;
-            // This is the installer process's current directory, not the install folder.
-            shortcut.WorkingDirectory = Environment.CurrentDirectory;
+            // A program starts in its own folder; a URL keeps the installer's current directory.
+            shortcut.WorkingDirectory = Path.IsPathRooted(self) ? Path.GetDirectoryName(self) : Environment.CurrentDirectory;
             // 1 is the normal window style.
             shortcut.WindowStyle = 1;
             shortcut.Description = desc;
