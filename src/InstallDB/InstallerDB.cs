@@ -55,13 +55,13 @@ namespace InstallDB
                 #region 读取要写入资源的位置信息 MDF、图标、默认首页地址等 
 
                 //获得装配集的Resources里嵌入的资源列表文件
-                System.IO.Stream srcSampleData = Assembly.GetExecutingAssembly().GetManifestResourceStream("InstallDB.resourceList.xml");
+                System.IO.Stream resourceListStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InstallDB.resourceList.xml");
 
                 XmlDocument xmlDoc = new XmlDocument();
                 // Throws if the resource name does not match the embedded file. The resource name
                 // follows the project's default namespace plus the file name.
-                using (srcSampleData)
-                    xmlDoc.Load(srcSampleData);
+                using (resourceListStream)
+                    xmlDoc.Load(resourceListStream);
 
                 string MDF_SQLFILE = "";
                 string LDF_SQLFILE = "";
@@ -234,8 +234,8 @@ namespace InstallDB
             {
                 // Looks the install folder up again by parameter name. The same trailing-backslash
                 // assumption applies as in Install.
-                string targetDir2 = Context.Parameters[contextTargetDir].ToString();  //安装目录
-                string webconfig = targetDir2 + "Web.config";
+                string targetDir = Context.Parameters[contextTargetDir].ToString();  //安装目录
+                string webconfig = targetDir + "Web.config";
 
                 FileInfo fi = new FileInfo(webconfig);
 

@@ -53,9 +53,9 @@ namespace InstallHelper
             sw.WriteLine(strPathCommand);
             // -pef encrypts the connectionStrings section of the Web.config in the given physical
             // folder. The path is quoted to allow spaces.
-            string str = @"aspnet_regiis -pef connectionStrings ""@-targetdir""";
-            string str2 = str.Replace("@-targetdir", targetdir);
-            sw.WriteLine(str2);
+            string commandTemplate = @"aspnet_regiis -pef connectionStrings ""@-targetdir""";
+            string encryptCommand = commandTemplate.Replace("@-targetdir", targetdir);
+            sw.WriteLine(encryptCommand);
             sw.Flush();
             sw.Close();
             sw.Dispose();
@@ -75,9 +75,9 @@ namespace InstallHelper
         private static void UTF82ANSI(string filepath)
         {
             //文件是什么编码方式打开文件的写入都要是该文件的编码方式
-            StreamReader sr1 = new StreamReader(filepath, Encoding.UTF8, false);
-            string originalStr = sr1.ReadToEnd();
-            sr1.Close();
+            StreamReader sr = new StreamReader(filepath, Encoding.UTF8, false);
+            string originalStr = sr.ReadToEnd();
+            sr.Close();
             //文件是什么编码方式打开文件的写入都要是该文件的编码方式
             StreamWriter sw = new StreamWriter(filepath, false, Encoding.Default);
             sw.Write(originalStr);

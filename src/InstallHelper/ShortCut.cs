@@ -41,13 +41,13 @@ namespace InstallHelper
             String desc = 描述;
 
             //快捷方式是什么程序，快捷方式快捷链接到哪里
-            String self = 链接到哪里;
+            String target = 链接到哪里;
 
             // This only builds the shortcut in memory. Nothing is written until Save is called.
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(path);
-            shortcut.TargetPath = self;
+            shortcut.TargetPath = target;
             // A program starts in its own folder; a URL keeps the installer's current directory.
-            shortcut.WorkingDirectory = Path.IsPathRooted(self) ? Path.GetDirectoryName(self) : Environment.CurrentDirectory;
+            shortcut.WorkingDirectory = Path.IsPathRooted(target) ? Path.GetDirectoryName(target) : Environment.CurrentDirectory;
             // 1 is the normal window style.
             shortcut.WindowStyle = 1;
             shortcut.Description = desc;
