@@ -311,11 +311,9 @@ namespace InstallDB
 
             // Builds sp_attach_db with quoted literals, e.g. @dbname = 'CRM', @filename1 =
             // 'C:\Site\App_Data\a.mdf'.
-            string attachDbSQLStr
-                = @"EXEC sp_attach_db @dbname = '" + EscapeSqlLiteral(dataName) +
+            return @"EXEC sp_attach_db @dbname = '" + EscapeSqlLiteral(dataName) +
                       "', @filename1 = '" + EscapeSqlLiteral(strMdf) +
                       "',@filename2='" + EscapeSqlLiteral(strLdf) + "'";
-            return attachDbSQLStr;
         }
 
         /// <summary>
@@ -336,7 +334,7 @@ namespace InstallDB
             // Strips one trailing backslash, then keeps the text after the last one; "C:\a\Web\"
             // gives "Web".
             string str = Regex.Replace(targetdir, "\\\\$", "");
-            str = str = str.Substring(str.LastIndexOf("\\") + 1);
+            str = str.Substring(str.LastIndexOf("\\") + 1);
             return str;
         }
 
@@ -357,9 +355,7 @@ namespace InstallDB
             string DBNAME = Context.Parameters[contextDb].ToString();  //数据库名
 
             //生成sql连接字符串
-            string result = GetSetupConnectionString(server, strUser, strPass, DBNAME);
-
-            return result;
+            return GetSetupConnectionString(server, strUser, strPass, DBNAME);
         }
         /// <summary>
         /// 获得数据库连接服务器上默认数据库master的连接字符串
@@ -373,9 +369,7 @@ namespace InstallDB
             string strPass = Context.Parameters[contextPwd].ToString();      //密码
 
             //生成sql连接字符串
-            string result = GetSetupConnectionString(server, strUser, strPass, "master");
-
-            return result;
+            return GetSetupConnectionString(server, strUser, strPass, "master");
         }
         /// <summary>
         /// 这个是通用的方法，也就是说不限于使用参数
@@ -393,9 +387,7 @@ namespace InstallDB
             builder["uid"] = strUser;
             builder["pwd"] = strPass;
             builder["database"] = DBNAME;
-            string result = builder.ConnectionString;
-            return result;
-
+            return builder.ConnectionString;
         }
 
         #endregion

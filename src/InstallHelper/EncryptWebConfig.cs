@@ -47,9 +47,8 @@ namespace InstallHelper
             StreamWriter sw = File.CreateText(encryptWebConfigBatPath);
             sw.WriteLine("echo off");
 
-            string strPathCommand = "";
             //将 %SystemRoot%\Microsoft.NET\Framework\v2.0.50727 路径添加到PATH中
-            strPathCommand = @"PATH %PATH%;%SystemRoot%\Microsoft.NET\Framework\v2.0.50727";
+            string strPathCommand = @"PATH %PATH%;%SystemRoot%\Microsoft.NET\Framework\v2.0.50727";
             sw.WriteLine(strPathCommand);
             // -pef encrypts the connectionStrings section of the Web.config in the given physical
             // folder. The path is quoted to allow spaces.
