@@ -157,7 +157,7 @@ namespace InstallDB
             }
         }
         /// <summary>
-        /// Not called anywhere in the code shown.
+        /// Not called anywhere.
         /// </summary>
         private void DeleteIfExists(string filePath)
         {
